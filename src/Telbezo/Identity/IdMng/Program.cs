@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using IdentityManager2.Configuration;
 
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
@@ -72,6 +73,7 @@ namespace Telbezo.Identity.IdMng
             {
                 return new Telbezo.Identity.Legacy.IdentityRepository2(
                     Telbezo.Identity.Model.TdIdentityDbContext.Create(cs),
+                    sp.GetService<Telbezo.Identity.Legacy.UserIdAndNames>(),
                     new Telbezo.Identity.Legacy.Validation.IdentityOperationValidator(),
                     sp.GetService<Telbezo.Identity.Legacy.IAuthenticationContext>(),
                     sp.GetService <Microsoft.Extensions.Logging.ILogger<Telbezo.Identity.Legacy.IdentityRepository>>());
@@ -81,6 +83,7 @@ namespace Telbezo.Identity.IdMng
             {
                 return new Telbezo.Identity.Legacy.IdentityRepository2(
                     Telbezo.Identity.Model.TdIdentityDbContext.Create(cs),
+                    sp.GetService<Telbezo.Identity.Legacy.UserIdAndNames>(),
                     new Telbezo.Identity.Legacy.Validation.IdentityOperationValidator(),
                     sp.GetService<Telbezo.Identity.Legacy.IAuthenticationContext>(),
                     sp.GetService<Microsoft.Extensions.Logging.ILogger<Telbezo.Identity.Legacy.IdentityRepository>>());
