@@ -9,18 +9,20 @@ namespace Security.Tests
 {
     public class StaticHostTests
     {
-        [Fact]
-        public async Task ServesIndexAtRootAndUnknownExtensions()
+        [Theory]
+        [InlineData("", "/")]
+        [InlineData("/web", "/web/")]
+        public async Task ServesIndexAtRootAndUnknownExtensions(string virtualPath, string root)
         {
-            var root = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllText(Path.Combine(root, "index.html"), "<p>Startseite</p>");
-            File.WriteAllText(Path.Combine(root, "data.xyz"), "roh");
+            var webRoot = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(webRoot, "index.html"), "<p>Startseite</p>");
+            File.WriteAllText(Path.Combine(webRoot, "data.xyz"), "roh");
 
-            using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("webroot", root));
+            using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("webroot", webRoot).UseSetting("Hosting:VirtualPath", virtualPath));
             var client = factory.CreateClient();
 
-            Assert.Equal("<p>Startseite</p>", await client.GetStringAsync("/"));
-            var data = await client.GetAsync("/data.xyz");
+            Assert.Equal("<p>Startseite</p>", await client.GetStringAsync(root));
+            var data = await client.GetAsync(root + "data.xyz");
             Assert.Equal(HttpStatusCode.OK, data.StatusCode);
             Assert.Equal("roh", await data.Content.ReadAsStringAsync());
         }
