@@ -140,7 +140,7 @@ namespace Telbezo.Identity.IdMng
 		{
 			// These four are stored as secrets or as role claims, not as claims of their own type,
 			// so they are excluded from the claim lookup and added separately below.
-			var propertyClaims = GetUpdateMedadata().Select(x => x.Type).Where(x => x != "password" && x != "yubikey_identity" && x != "Auszubildend" && x != "Verwaltung").ToList();
+			var propertyClaims = GetUpdateMetadata().Select(x => x.Type).Where(x => x != "password" && x != "yubikey_identity" && x != "Auszubildend" && x != "Verwaltung").ToList();
 			var r = await this._repository.GetClaims(subject, propertyClaims.Union(new string[] { "tenant", "role", "name" }).ToArray());
 
 			var props = r
@@ -519,7 +519,7 @@ namespace Telbezo.Identity.IdMng
 			}
 		}
 
-		private IEnumerable<PropertyMetadata> GetCreateMedadata()
+		private IEnumerable<PropertyMetadata> GetCreateMetadata()
 		{
 			var props = new List<PropertyMetadata>()
 			{
@@ -562,9 +562,9 @@ namespace Telbezo.Identity.IdMng
 			return props;
 		}
 
-		private IEnumerable<PropertyMetadata> GetUpdateMedadata()
+		private IEnumerable<PropertyMetadata> GetUpdateMetadata()
 		{
-			var props = GetCreateMedadata().ToList();
+			var props = GetCreateMetadata().ToList();
 
 			props.AddRange(new PropertyMetadata[]
 			{
@@ -682,9 +682,9 @@ namespace Telbezo.Identity.IdMng
 						SupportsCreate = true,
 						SupportsDelete = true,
 						SupportsClaims = true,
-						CreateProperties = GetCreateMedadata(),
+						CreateProperties = GetCreateMetadata(),
 
-						UpdateProperties = GetUpdateMedadata()
+						UpdateProperties = GetUpdateMetadata()
 					},
 					RoleMetadata = new RoleMetadata
 					{
