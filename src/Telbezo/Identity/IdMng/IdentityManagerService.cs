@@ -16,7 +16,7 @@ namespace Telbezo.Identity.IdMng
 	public class IdentityManagerService : IIdentityManagerService
 	{
 		IIdentityRepository _repository;
-		private Telbezo.Identity.Legacy.IIdentityRepository2 _repository2;
+		private IIdentityRepository2 _repository2;
 		public IdentityManagerService(
 			IIdentityRepository repository,
 			IIdentityRepository2 repository2)
@@ -242,7 +242,7 @@ namespace Telbezo.Identity.IdMng
 
 			props = OrderUserProps(props).ToList();
 
-			var user = new IdentityManagerResult<UserDetail>(new UserDetail
+			return new IdentityManagerResult<UserDetail>(new UserDetail
 			{
 				Subject = subject,
 				Name = r.Where(x => x.Type == "name").Select(x => x.Value).FirstOrDefault(),
@@ -250,7 +250,6 @@ namespace Telbezo.Identity.IdMng
 				Properties = props,
 				Claims = claims,
 			});
-			return user;
 		}
 
 		public async Task<IdentityManagerResult<QueryResult<RoleSummary>>> QueryRolesAsync(string filter, int start, int count)
@@ -281,8 +280,7 @@ namespace Telbezo.Identity.IdMng
 				Total = total
 			};
 
-			var user = new IdentityManagerResult<QueryResult<RoleSummary>>(qryResult);
-			return user;
+			return new IdentityManagerResult<QueryResult<RoleSummary>>(qryResult);
 		}
 
 		public async Task<IdentityManagerResult<QueryResult<UserSummary>>> QueryUsersAsync(string filter, int start, int count)
@@ -320,8 +318,7 @@ namespace Telbezo.Identity.IdMng
 				};
 			}
 
-			var user = new IdentityManagerResult<QueryResult<UserSummary>>(qryResult);
-			return user;
+			return new IdentityManagerResult<QueryResult<UserSummary>>(qryResult);
 		}
 
 		/// <summary>

@@ -31,7 +31,6 @@ namespace Telbezo.Identity.IdMng
             base.ConfigureServices(services, configuration);
 
             string idSrv = configuration.GetSection("IdSrv").GetValue<string>("Endpoint");
-            string virtPath = configuration.GetSection("Hosting").GetValue<string>("VirtualPath");
 
             // Clearing the default map keeps claim types as the identity server sends them (for
             // example "sub" and "role") instead of the long URI forms.

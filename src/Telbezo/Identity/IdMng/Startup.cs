@@ -37,7 +37,6 @@ namespace Telbezo.Identity.IdMng
         public void ConfigureServices(IServiceCollection services)
         {
             var idSrv = Configuration.GetSection("IdSrv").GetValue<string>("Endpoint");
-            var vPath = Configuration.GetSection("Hosting").GetValue<string>("VirtualPath");
 
             // Clearing the map keeps claim names such as "sub" and "role" as issued instead of
             // renaming them to long URN types.
