@@ -35,7 +35,7 @@ namespace Telbezo.Identity.IdMng.Lipstick
 
             // A marker looks like "<!-- lipstick-after:pattern -->"; pos is the word after
             // "lipstick-", and find is a regular expression, trimmed of trailing whitespace.
-            var r = new Regex(@"<!--\s*lipstick-(?<pos>\w+):(?<find>(.|\s)*?)\s*-->\s*");
+            var markerRegex = new Regex(@"<!--\s*lipstick-(?<pos>\w+):(?<find>(.|\s)*?)\s*-->\s*");
 
             foreach (var snippetName in replaces)
             {
@@ -51,26 +51,26 @@ namespace Telbezo.Identity.IdMng.Lipstick
                         snippetText = sr.ReadToEnd(); 
                     }
 
-                    var m = r.Match(snippetText);
-                    if (m.Success)
+                    var marker = markerRegex.Match(snippetText);
+                    if (marker.Success)
                     {
-                        var pos = m.Groups["pos"].Value;
+                        var pos = marker.Groups["pos"].Value;
 
                        // The find text is used as a regular expression, so literal characters such
                        // as "." or "(" in it must be escaped in the snippet.
-                       var rr = new Regex(m.Groups["find"].Value);
-                        var mm = rr.Match(Text);
-                        if (mm.Success)
+                       var findRegex = new Regex(marker.Groups["find"].Value);
+                        var found = findRegex.Match(Text);
+                        if (found.Success)
                         {
                             // The inserted content is everything after the marker, trimmed.
-                            var repl = snippetText.Substring(m.Index+m.Length).Trim();
+                            var repl = snippetText.Substring(marker.Index+marker.Length).Trim();
                             switch (pos)
                             {
                                 // "replace" swaps every match; "before" and "after" insert only at
                                 // the first match, each surrounded by newlines.
-                                case "replace": this.Text = rr.Replace(Text, repl); break;
-                                case "before": this.Text = Text.Substring(0, mm.Index) + Environment.NewLine+repl + Environment.NewLine+ Text.Substring(mm.Index); break;
-                                case "after": this.Text = Text.Substring(0, mm.Index+mm.Length) + Environment.NewLine + repl + Environment.NewLine + Text.Substring(mm.Index + mm.Length); break;
+                                case "replace": this.Text = findRegex.Replace(Text, repl); break;
+                                case "before": this.Text = Text.Substring(0, found.Index) + Environment.NewLine+repl + Environment.NewLine+ Text.Substring(found.Index); break;
+                                case "after": this.Text = Text.Substring(0, found.Index+found.Length) + Environment.NewLine + repl + Environment.NewLine + Text.Substring(found.Index + found.Length); break;
                                 // Unknown positions and patterns that do not match leave the text
                                 // unchanged.
                                 default: break;
